@@ -4,7 +4,6 @@ using Kingdee.BOS.Contracts;
 using Kingdee.BOS.JSON;
 using Kingdee.BOS.KDThread;
 using Kingdee.BOS.Log;
-using Kingdee.BOS.Orm.DataEntity;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -206,6 +205,7 @@ namespace Kingdee.BOS.App.InformationCenter.InformationPlatform
                 FImageUrl, 
                 FLinkUrl, 
                 FProductVersions,
+                FIMAGEMOBILEURL,
                 FRecipientId,
                 FStartDate, 
                 FEndDate, 

@@ -1,4 +1,3 @@
-using Kingdee.BOS.Orm.DataEntity;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -9,7 +8,6 @@ using Kingdee.BOS;
 using Kingdee.BOS.BusinessEntity.InformationCenter;
 using Kingdee.BOS.BusinessEntity.InformationCenter.PushPlatform.Repository;
 using Kingdee.BOS.App.Data;
-using Kingdee.BOS.SqlElements;
 using Kingdee.BOS.Log;
 using Kingdee.BOS.KDThread;
 using Kingdee.BOS.App.InformationCenter.Utils;

@@ -4,7 +4,6 @@ using Kingdee.BOS.App.InformationCenter.Utils;
 using Kingdee.BOS.BusinessEntity.InformationCenter;
 using Kingdee.BOS.BusinessEntity.InformationCenter.PushPlatform.Dto;
 using Kingdee.BOS.BusinessEntity.InformationCenter.PushPlatform.Repository;
-using Kingdee.BOS.Context;
 using Kingdee.BOS.Contracts;
 using Kingdee.BOS.Core.Util;
 using Kingdee.BOS.Core.YunZhiJia;
@@ -56,17 +55,21 @@ namespace Kingdee.BOS.App.InformationCenter.PushPlatform
         {
             // Client types not listed here map to Source.Invalid. Such requests are still queued,
             // but they are dropped when they are converted for storage.
-            Source source = ctx.ClientType == ClientType.Silverlight ? Source.Silverlight
-                : ctx.ClientType == ClientType.Html ? Source.H5
-                : ctx.ClientType == ClientType.WPF ? Source.WPF
-                : ctx.ClientType == ClientType.Mobile ? Source.Mobile
+            Source source = ctx.ClientType == ClientType.Web ? Source.PCWeb
+                : ctx.ClientType == ClientType.ThinClient ? Source.Desktop
+                : ctx.ClientType == ClientType.Mobile ? Source.MobileWeb
+                : ctx.ClientType == ClientType.MobileApp ? Source.APP
                 : Source.Invalid;
 
             Category category;
             switch (location)
             {
                 case LocationCode.LoginWindow:
+                case LocationCode.LoginMsg:
                     category = Category.LoginWindow;
+                    break;
+                case LocationCode.PopRemind:
+                    category = Category.PopRemind;
                     break;
                 case LocationCode.BackgroundImage:
                     category = Category.BackgroundImage;
@@ -346,6 +349,9 @@ namespace Kingdee.BOS.App.InformationCenter.PushPlatform
                 case Category.LoginWindow:
                     category = InformationCategory.LoginWindow;
                     break;
+                case Category.PopRemind:
+                    category = InformationCategory.MessageBulletinsWin;
+                    break;
                 case Category.BackgroundImage:
                     category = InformationCategory.BackgroundImage;
                     break;
@@ -524,13 +530,14 @@ namespace Kingdee.BOS.App.InformationCenter.PushPlatform
                     knowledges = _agent.GetInformationsFromCloudPlatform<Knowledge>(req.Hostname, req.Path, req.Parameters);
                     break;
                 case Category.LoginWindow:
+                case Category.PopRemind:
                     windows = _agent.GetInformationsFromCloudPlatform<InfoBase>(req.Hostname, req.Path, req.Parameters);
                     break;
                 case Category.BackgroundImage:
                     background = _agent.GetInformationsFromCloudPlatform<InfoBase>(req.Hostname, req.Path, req.Parameters);
                     break;
                 default:
-                    // Only the five known categories can reach here, since unknown ones are
+                    // Only the known categories can reach here, since unknown ones are
                     // filtered out earlier. An unknown one would throw and be logged by the queue.
                     throw new NotImplementedException("involid Category");
             }
@@ -594,6 +601,7 @@ namespace Kingdee.BOS.App.InformationCenter.PushPlatform
                     resps = ConvertToInfoResponse(request.FID, knowledges);
                     break;
                 case Category.LoginWindow:
+                case Category.PopRemind:
                     resps = ConvertToInfoResponse(req.Context, request.FID, windows);
                     break;
                 case Category.BackgroundImage:
@@ -623,6 +631,7 @@ namespace Kingdee.BOS.App.InformationCenter.PushPlatform
                     success = knowledges.errcode == 200;
                     break;
                 case Category.LoginWindow:
+                case Category.PopRemind:
                     success = windows.errcode == 200;
                     break;
                 case Category.BackgroundImage:

@@ -1,4 +1,3 @@
-using Kingdee.BOS.BusinessEntity.Login;
 using Kingdee.BOS.Contracts;
 using Kingdee.BOS.KDThread;
 using Kingdee.BOS.Util;
@@ -6,19 +5,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Kingdee.BOS.KDConfiguration;
-using Kingdee.BOS.VerificationHelper;
-using Kingdee.BOS.VerificationHelper.Permission.DB;
 using Kingdee.BOS.BusinessEntity.InformationCenter;
 using Kingdee.BOS.Log;
-using Kingdee.BOS.VerificationHelper.Common;
-using Kingdee.BOS.VerificationHelper.BillCommon;
 using Kingdee.BOS.BusinessEntity;
-using Kingdee.BOS.BusinessEntity.BusinessFlow;
-using Kingdee.BOS.Core.BusinessFlow;
-using Kingdee.BOS.BusinessEntity.Tools.DataVerification;
-using Kingdee.BOS.VerificationHelper.Tools.DataVerification;
-using Kingdee.BOS.BusinessEntity.Common.DataCenterNew;
 using System.Security.Cryptography;
 using System.IO;
 using System.Data;
@@ -27,8 +16,8 @@ namespace Kingdee.BOS.App.InformationCenter.Utils
 {
     class CommonService
     {
-        public static int START_INTERVAL { get { return KDConfiguration.KDConfiguration.Current.InformationStartInterval; } }
-        public static int SYNCHRO_INTERVAL { get { return KDConfiguration.KDConfiguration.Current.InformationSynchroInterval; } }
+        public static int START_INTERVAL { get { return KDConfiguration.Current.InformationStartInterval; } }
+        public static int SYNCHRO_INTERVAL { get { return KDConfiguration.Current.InformationSynchroInterval; } }
         public static string APP_ID { get { return "<APP_ID>"; } }
         public static string APP_SECRET { get { return "<APP_SECRET>"; } }
         public static string SALT { get { return "<SALT>"; } }
