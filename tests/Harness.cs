@@ -68,10 +68,10 @@ namespace InformationCenter.Tests
             return new Context { DBId = ctx.DBId, UserId = userId, KDPassportId = passportId, ClientType = clientType };
         }
 
-        public static List<string> Column(Context ctx, string sql)
+        public static List<string> Column(Context ctx, string sql, params SqlParam[] parameters)
         {
             var values = new List<string>();
-            using (var reader = DBUtils.ExecuteReader(ctx, sql))
+            using (var reader = DBUtils.ExecuteReader(ctx, sql, new List<SqlParam>(parameters)))
             {
                 while (reader.Read())
                 {
