@@ -850,7 +850,7 @@ namespace Kingdee.BOS.App.InformationCenter.PushPlatform
                 };
 
                 DBUtils.Execute(ctx, sql2, sqlpm);
-                // Only login-window and background-image records pass true, so only those images
+                // Only message-window and background-image records pass true, so only those images
                 // can be saved to disk.
                 if (toFileSystem)
                 {
