@@ -102,7 +102,7 @@ namespace Kingdee.BOS.Contracts
             command.CommandText = Translate(sql);
             // Names are matched without regard to case, as on SQL Server.
             var names = Regex.Matches(command.CommandText, @"@\w+").Select(m => m.Value)
-                .GroupBy(n => n, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.Key, StringComparer.OrdinalIgnoreCase);
+                .Distinct(StringComparer.OrdinalIgnoreCase).ToDictionary(n => n, StringComparer.OrdinalIgnoreCase);
             foreach (var parameter in parameters ?? new List<SqlParam>())
             {
                 command.Parameters.AddWithValue(names.TryGetValue(parameter.Name, out var name) ? name : parameter.Name, Value(parameter.Value));
@@ -117,13 +117,12 @@ namespace Kingdee.BOS.Contracts
                 case null: return DBNull.Value;
                 case DateTime time: return time.ToString("yyyy-MM-dd HH:mm:ss");
                 case char c: return c.ToString();
-                case Enum e: return Convert.ToInt64(e);
                 default: return value;
             }
         }
 
         /// <summary>The SQL Server forms the feature uses, as the host's SQL layer turns them for other databases.</summary>
-        internal static string Translate(string sql)
+        private static string Translate(string sql)
         {
             var top = Regex.Match(sql, @"^\s*select\s+top\s+(\d+)\s", RegexOptions.IgnoreCase);
             if (top.Success)
