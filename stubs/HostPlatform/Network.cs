@@ -39,10 +39,10 @@ namespace Kingdee.BOS
 
         internal static string Send(HttpMethod method, string url, JSONObject parameters, Dictionary<string, string> headers, JSONObject body)
         {
-            var query = string.Join("&", (parameters ?? new JSONObject()).Select(p => p.Key + "=" +
+            var query = string.Join("&", parameters.Select(p => p.Key + "=" +
                 Uri.EscapeDataString(p.Value as string ?? JsonConvert.SerializeObject(p.Value))));
             var request = new HttpRequestMessage(method, query.Length > 0 ? url + "?" + query : url);
-            foreach (var header in headers ?? new Dictionary<string, string>())
+            foreach (var header in headers)
             {
                 request.Headers.TryAddWithoutValidation(header.Key, header.Value);
             }
