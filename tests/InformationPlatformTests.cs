@@ -22,9 +22,11 @@ namespace InformationCenter.Tests
 
         public SynchronisedDatabase()
         {
-            // Before the synchro: a preset (FID up to 6), an older enabled row, and a demoted one the cloud reserves.
+            // Before the synchro: a preset (FID up to 6), an older enabled row, a demoted one the cloud reserves,
+            // and recipient 3 as an older receiver list that the cloud has since made a rejecter list.
             DBUtils.Execute(Context, "insert into T_BAS_CLOUDINFORMATION(FID, FCLOUDINFORMATIONID, FSTATUS, FCATEGORY, FRECIPIENTID, FUPDATEDATE) " +
-                "values(5, 100, 1, 99, 0, '2025-01-01'), (50, 300, 1, 99, 0, '2025-01-01'), (60, 400, 2, 99, 0, '2025-01-01')");
+                "values(5, 100, 1, 99, 0, '2025-01-01'), (50, 300, 1, 99, 0, '2025-01-01'), (60, 400, 2, 99, 0, '2025-01-01'); " +
+                "insert into T_BAS_INFORECIPIENT values(3, 'Sales', '0', '0', '2025-01-01', '2025-01-01'); insert into T_BAS_INFORECEIVER values(7, 3, 'P-1001')");
             InformationCenterService.StartSynchro(Context);
             Eventually(() => Column(Context, "select FID from T_BAS_INFORECIPIENT").Count == 3);
         }

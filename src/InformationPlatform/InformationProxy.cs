@@ -311,7 +311,12 @@ namespace Kingdee.BOS.App.InformationCenter.InformationPlatform
             {
                 while (_missingImageUrls.Count > 0) 
                 {
-                    var pair = _missingImageUrls.First();
+                    // Another worker may have emptied the dictionary since the count was read.
+                    var pair = _missingImageUrls.FirstOrDefault();
+                    if (pair.Key == null)
+                    {
+                        break;
+                    }
                     // The attempt is counted before the fetch. A fetch that fails or returns
                     // nothing still uses up one of the five tries.
                     FixImageOnce(pair.Key);

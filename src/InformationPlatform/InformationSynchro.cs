@@ -591,11 +591,12 @@ namespace Kingdee.BOS.App.InformationCenter.InformationPlatform
             if (!sourceRec.IsAll)
             {
                 // Receivers take precedence: rejecters are stored only when the receiver list is
-                // empty, and only one detail table is rewritten each time.
+                // empty. Both detail tables are cleared first, so a list that changed or emptied
+                // leaves no stale users behind, and only one of them is filled again.
+                deleteDetailSql =
+                    $" delete from {CommonService.INFO_RECIPIENT_RECEIVER_TABLE} where FID = @FID; delete from {CommonService.INFO_RECIPIENT_REJECTER_TABLE} where FID = @FID ";
                 if (sourceRec.Receivers.Count > 0)
                 {
-                    deleteDetailSql =
-                        $" delete from {CommonService.INFO_RECIPIENT_RECEIVER_TABLE} where FID = @FID ";
                     insertDetailSql =
                         $" insert into {CommonService.INFO_RECIPIENT_RECEIVER_TABLE}(FDETAILID, FID, FKDPASSPORTID) values(@FDETAILID, @FID, @FKDPASSPORTID) ";
 
@@ -610,8 +611,6 @@ namespace Kingdee.BOS.App.InformationCenter.InformationPlatform
                 }
                 else if (sourceRec.Rejecters.Count > 0)
                 {
-                    deleteDetailSql =
-                        $" delete from {CommonService.INFO_RECIPIENT_REJECTER_TABLE} where FID = @FID ";
                     insertDetailSql =
                         $" insert into {CommonService.INFO_RECIPIENT_REJECTER_TABLE}(FDETAILID, FID, FKDPASSPORTID) values(@FDETAILID, @FID, @FKDPASSPORTID) ";
 
