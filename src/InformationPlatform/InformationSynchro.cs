@@ -403,7 +403,7 @@ namespace Kingdee.BOS.App.InformationCenter.InformationPlatform
         {
             // Update first and insert only when no row matched, so a second sync of the same cloud
             // id never creates a duplicate row.
-            var updateRows = UpdateCloudInformatino(ctx, info);
+            var updateRows = UpdateCloudInformation(ctx, info);
             if (updateRows < 1)
             {
                 // Both the update and insert parameter builders download both images, so every
@@ -442,7 +442,7 @@ namespace Kingdee.BOS.App.InformationCenter.InformationPlatform
         /// <param name="ctx"></param>
         /// <param name="info"></param>
         /// <returns></returns>
-        private int UpdateCloudInformatino(Context ctx, Information info)
+        private int UpdateCloudInformation(Context ctx, Information info)
         {
             var sql = $" update {CommonService.INFO_TABLE} set \r\n" +
                       "                FStatus = @FStatus, \r\n" +

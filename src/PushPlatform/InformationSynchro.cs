@@ -872,14 +872,14 @@ namespace Kingdee.BOS.App.InformationCenter.PushPlatform
                 if (StringUtils.EqualsIgnoreCase(MDCode, ""))
                 {
                     // 默认登录页背景图LOGO消息中心的图片格式统一为【图片名称_langId.后缀】
-                    string[] imgArrary = imageName.Split('.');
-                    var cName = $"\\images\\biz\\International\\kdcloud_login_bg_online\\{imgArrary[0]}_1033.{imgArrary[1]}";
-                    var eName = $"\\images\\biz\\International\\kdcloud_login_bg_online\\{imgArrary[0]}_2052.{imgArrary[1]}";
-                    var iName = $"\\images\\biz\\International\\kdcloud_login_bg_online\\{imgArrary[0]}_3076.{imgArrary[1]}";
+                    string[] imgArray = imageName.Split('.');
+                    var cName = $"\\images\\biz\\International\\kdcloud_login_bg_online\\{imgArray[0]}_1033.{imgArray[1]}";
+                    var eName = $"\\images\\biz\\International\\kdcloud_login_bg_online\\{imgArray[0]}_2052.{imgArray[1]}";
+                    var iName = $"\\images\\biz\\International\\kdcloud_login_bg_online\\{imgArray[0]}_3076.{imgArray[1]}";
 
-                    CommonService.SavaImageBase64(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, cName), base64New);
-                    CommonService.SavaImageBase64(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, eName), base64New);
-                    CommonService.SavaImageBase64(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, iName), base64New);
+                    CommonService.SaveImageBase64(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, cName), base64New);
+                    CommonService.SaveImageBase64(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, eName), base64New);
+                    CommonService.SaveImageBase64(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, iName), base64New);
 
                     var bgImageStr = new JSONObject();
                     bgImageStr["is_default"] = false;
@@ -903,36 +903,36 @@ namespace Kingdee.BOS.App.InformationCenter.PushPlatform
             // The column names and types must match the parameter names of the insert in
             // BulkInsertInfoResponses, because the rows are bound by those names.
             DataTable resps_dt = new DataTable("T_BAS_INFORESPONSE");
-            DataColumn fid = new DataColumn("FID", typeof(string));
-            resps_dt.Columns.Add(fid);
-            fid = new DataColumn("FREQUESTID", typeof(int));
-            resps_dt.Columns.Add(fid);
-            fid = new DataColumn("FSEQ", typeof(int));
-            resps_dt.Columns.Add(fid);
-            fid = new DataColumn("FIMAGE", typeof(string));
-            resps_dt.Columns.Add(fid);
-            fid = new DataColumn("FCOURSEID", typeof(int));
-            resps_dt.Columns.Add(fid);
-            fid = new DataColumn("FBROADCOUNT", typeof(int));
-            resps_dt.Columns.Add(fid);
-            fid = new DataColumn("FTITLE", typeof(string));
-            resps_dt.Columns.Add(fid);
-            fid = new DataColumn("FCLOSABLE", typeof(char));
-            resps_dt.Columns.Add(fid);
-            fid = new DataColumn("FURLCODEPARAM", typeof(string));
-            resps_dt.Columns.Add(fid);
-            fid = new DataColumn("FURLVALUE", typeof(string));
-            resps_dt.Columns.Add(fid);
-            fid = new DataColumn("FURLCLIENTID", typeof(string));
-            resps_dt.Columns.Add(fid);
-            fid = new DataColumn("FDESC", typeof(string));
-            resps_dt.Columns.Add(fid);
-            fid = new DataColumn("FMOREURLCODEPARAM", typeof(string));
-            resps_dt.Columns.Add(fid);
-            fid = new DataColumn("FMOREURLVALUE", typeof(string));
-            resps_dt.Columns.Add(fid);
-            fid = new DataColumn("FMOREURLCLIENTID", typeof(string));
-            resps_dt.Columns.Add(fid);
+            DataColumn column = new DataColumn("FID", typeof(string));
+            resps_dt.Columns.Add(column);
+            column = new DataColumn("FREQUESTID", typeof(int));
+            resps_dt.Columns.Add(column);
+            column = new DataColumn("FSEQ", typeof(int));
+            resps_dt.Columns.Add(column);
+            column = new DataColumn("FIMAGE", typeof(string));
+            resps_dt.Columns.Add(column);
+            column = new DataColumn("FCOURSEID", typeof(int));
+            resps_dt.Columns.Add(column);
+            column = new DataColumn("FBROADCOUNT", typeof(int));
+            resps_dt.Columns.Add(column);
+            column = new DataColumn("FTITLE", typeof(string));
+            resps_dt.Columns.Add(column);
+            column = new DataColumn("FCLOSABLE", typeof(char));
+            resps_dt.Columns.Add(column);
+            column = new DataColumn("FURLCODEPARAM", typeof(string));
+            resps_dt.Columns.Add(column);
+            column = new DataColumn("FURLVALUE", typeof(string));
+            resps_dt.Columns.Add(column);
+            column = new DataColumn("FURLCLIENTID", typeof(string));
+            resps_dt.Columns.Add(column);
+            column = new DataColumn("FDESC", typeof(string));
+            resps_dt.Columns.Add(column);
+            column = new DataColumn("FMOREURLCODEPARAM", typeof(string));
+            resps_dt.Columns.Add(column);
+            column = new DataColumn("FMOREURLVALUE", typeof(string));
+            resps_dt.Columns.Add(column);
+            column = new DataColumn("FMOREURLCLIENTID", typeof(string));
+            resps_dt.Columns.Add(column);
 
             foreach (InfoResponse resp in resps)
             {

@@ -136,7 +136,7 @@ namespace Kingdee.BOS.App.InformationCenter.Utils
             string base64Str = Convert.ToBase64String(data);
             return base64Str;
         }
-        public static void SavaImageBase64(string path, string base64)
+        public static void SaveImageBase64(string path, string base64)
         {
             var imgBytes = Convert.FromBase64String(base64);
             // FileMode.Create overwrites any existing file. Invalid Base64 throws before the file
