@@ -333,11 +333,10 @@ namespace Kingdee.BOS.App.InformationCenter.InformationPlatform
                     {
                         FixMissingMobileImage(int.Parse(tempIds[1]), pair.Value);
                     }
-                    string tempValue;
                     // The key is removed after each try, whatever the outcome. A failed image is
                     // queued again only when a later read still finds it empty and under the retry
                     // limit.
-                    _missingImageUrls.TryRemove(pair.Key, out tempValue);
+                    _missingImageUrls.TryRemove(pair.Key, out _);
                 }
             }, (result) => 
             {

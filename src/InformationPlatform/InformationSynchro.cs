@@ -242,8 +242,7 @@ namespace Kingdee.BOS.App.InformationCenter.InformationPlatform
                 }
             }
 
-            var verifyCode = MD5Compute.GetMD5String(JsonConvert.SerializeObject(string.Join(",", verifyVals)));
-            return verifyCode;
+            return MD5Compute.GetMD5String(JsonConvert.SerializeObject(string.Join(",", verifyVals)));
         }
 
         /// <summary>
@@ -544,8 +543,8 @@ namespace Kingdee.BOS.App.InformationCenter.InformationPlatform
                     recipient.ID = Convert.ToInt32(reader["FID"].ToString());
                     recipient.Name = reader["FName"].ToString();
                     // Any stored flag other than '0' reads as true.
-                    recipient.IsAll = '0' != Convert.ToChar(reader["FIsAll"]) ? true : false;
-                    recipient.HasAdmin = '0' != Convert.ToChar(reader["FHasAdmin"]) ? true : false;
+                    recipient.IsAll = '0' != Convert.ToChar(reader["FIsAll"]);
+                    recipient.HasAdmin = '0' != Convert.ToChar(reader["FHasAdmin"]);
                     recipient.UpdateTime = Convert.ToDateTime(reader["FUpdateTime"]);
                     recipient.SychroTime = Convert.ToDateTime(reader["FSychroTime"]);
                 }

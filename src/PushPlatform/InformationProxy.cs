@@ -43,7 +43,6 @@ namespace Kingdee.BOS.App.InformationCenter.PushPlatform
             {
                 return null;
             }
-            var isPublicCloud = CommonService.IsPublicCloud();
             var request = this.QueryInfoRequest(category, source);
             // A missing request row, or an FID of zero or less, counts as "nothing cached yet" and
             // leaves the result null rather than empty.
@@ -58,7 +57,7 @@ namespace Kingdee.BOS.App.InformationCenter.PushPlatform
                 // the receiver-record filter in QueryInfoResponsesByInfoRequest hides it on later
                 // calls.
                 CommonService.AsynRecordFirstPush(this._ctx, ServiceHelper.GetService<IDBService>(),
-                    informations.FirstOrDefault().Id, Kingdee.BOS.BusinessEntity.InformationCenter.Platform.Financials);
+                    informations.FirstOrDefault().Id, Platform.Financials);
                 result = informations.FirstOrDefault();
                 // The first row of the cached list is the one returned; IsLast stays true only
                 // when it is the sole unseen message, so the caller knows whether more are
@@ -214,25 +213,25 @@ namespace Kingdee.BOS.App.InformationCenter.PushPlatform
         /// </summary>
         private Source GetSource()
         {
-            if (Kingdee.BOS.ClientType.Web == _ctx.ClientType)
+            if (ClientType.Web == _ctx.ClientType)
             {
-                return Kingdee.BOS.BusinessEntity.InformationCenter.PushPlatform.Dto.Source.PCWeb;
+                return Source.PCWeb;
             }
-            else if (Kingdee.BOS.ClientType.ThinClient == _ctx.ClientType)
+            else if (ClientType.ThinClient == _ctx.ClientType)
             {
-                return Kingdee.BOS.BusinessEntity.InformationCenter.PushPlatform.Dto.Source.Desktop;
+                return Source.Desktop;
             }
-            else if (Kingdee.BOS.ClientType.Mobile == _ctx.ClientType)
+            else if (ClientType.Mobile == _ctx.ClientType)
             {
-                return Kingdee.BOS.BusinessEntity.InformationCenter.PushPlatform.Dto.Source.MobileWeb;
+                return Source.MobileWeb;
             }
-            else if (Kingdee.BOS.ClientType.MobileApp == _ctx.ClientType)
+            else if (ClientType.MobileApp == _ctx.ClientType)
             {
-                return Kingdee.BOS.BusinessEntity.InformationCenter.PushPlatform.Dto.Source.APP;
+                return Source.APP;
             }
             else
             {
-                return Kingdee.BOS.BusinessEntity.InformationCenter.PushPlatform.Dto.Source.None;
+                return Source.None;
             }
         }
 
@@ -276,7 +275,7 @@ namespace Kingdee.BOS.App.InformationCenter.PushPlatform
                 information.Content = response.FDesc;
                 // The app source stores the image as a mobile URL; message windows do not carry a
                 // base64 image for the app.
-                if ((int)Kingdee.BOS.BusinessEntity.InformationCenter.PushPlatform.Dto.Source.APP == request.FSource)
+                if ((int)Source.APP == request.FSource)
                 {
                     information.ImageMobileUrl = response.FImage;
                 }
@@ -310,7 +309,7 @@ namespace Kingdee.BOS.App.InformationCenter.PushPlatform
                 information.Content = response.FDesc;
                 // Unlike message windows, cards for the app also carry the base64 image in the
                 // mobile field.
-                if ((int)Kingdee.BOS.BusinessEntity.InformationCenter.PushPlatform.Dto.Source.APP == request.FSource)
+                if ((int)Source.APP == request.FSource)
                 {
                     information.ImageMobileUrl = response.FImage;
                     // Only support the APP base64.
@@ -360,7 +359,7 @@ namespace Kingdee.BOS.App.InformationCenter.PushPlatform
                         and not exists ( select 1 from {3} record where record.FINFORMATIONID = res.FID and record.FPLATFORM = {4} and record.fuserid = {5}) 
                     order by FSeq",
                 CommonService.INFO_RESPONSE_TABLE, CommonService.INFO_IMAGERESOURCE_TABLE, request.FID,
-                CommonService.INFO_RECEIVERRECORD_TABLE, (int)Kingdee.BOS.BusinessEntity.InformationCenter.Platform.Financials,
+                CommonService.INFO_RECEIVERRECORD_TABLE, (int)Platform.Financials,
                 request.FUserID);
             var responses = new List<InfoResponse>();
             using (var reader = DBUtils.ExecuteReader(_ctx, sql))

@@ -611,8 +611,7 @@ namespace Kingdee.BOS.App.InformationCenter.PushPlatform
                     throw new NotImplementedException("involid Category");
 
             }
-            DataTable resps_dt = ConvertToDataTable(resps);
-            return resps_dt;
+            return ConvertToDataTable(resps);
         }
 
         private bool GetResponseSuccess(Request req,
@@ -902,7 +901,7 @@ namespace Kingdee.BOS.App.InformationCenter.PushPlatform
         {
             // The column names and types must match the parameter names of the insert in
             // BulkInsertInfoResponses, because the rows are bound by those names.
-            DataTable resps_dt = new DataTable("T_BAS_INFORESPONSE");
+            DataTable resps_dt = new DataTable(CommonService.INFO_RESPONSE_TABLE);
             DataColumn column = new DataColumn("FID", typeof(string));
             resps_dt.Columns.Add(column);
             column = new DataColumn("FREQUESTID", typeof(int));

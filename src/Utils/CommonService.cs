@@ -133,8 +133,7 @@ namespace Kingdee.BOS.App.InformationCenter.Utils
                 }
                 fileStream.Close();
             }
-            string base64Str = Convert.ToBase64String(data);
-            return base64Str;
+            return Convert.ToBase64String(data);
         }
         public static void SaveImageBase64(string path, string base64)
         {
@@ -164,8 +163,7 @@ namespace Kingdee.BOS.App.InformationCenter.Utils
                 {
                     stringBuilder.Append(hash[i].ToString("x2"));
                 }
-                string val = Convert.ToBase64String(encoding.GetBytes(stringBuilder.ToString()));
-                return val;
+                return Convert.ToBase64String(encoding.GetBytes(stringBuilder.ToString()));
             }
         }
 
@@ -212,10 +210,10 @@ namespace Kingdee.BOS.App.InformationCenter.Utils
         {
             string sql = $" select FID from {CommonService.INFO_RECEIVERRECORD_TABLE} where FInformationId = @FInformationId and FUserId = @FUserId and FPlatform=@FPlatform";
             List<SqlParam> parameters = new List<SqlParam>();
-            parameters.Add(new SqlParam("@FInformationId", Kingdee.BOS.KDDbType.AnsiString, informationId));
+            parameters.Add(new SqlParam("@FInformationId", KDDbType.AnsiString, informationId));
             // The user id is bound here as a string, while the insert binds it as Int32.
-            parameters.Add(new SqlParam("@FUserId", Kingdee.BOS.KDDbType.AnsiString,  ctx.UserId));
-            parameters.Add(new SqlParam("@FPlatform", Kingdee.BOS.KDDbType.Int32, (int)platform));
+            parameters.Add(new SqlParam("@FUserId", KDDbType.AnsiString,  ctx.UserId));
+            parameters.Add(new SqlParam("@FPlatform", KDDbType.Int32, (int)platform));
             using (var reader = dbService.ExecuteReader(ctx, sql, parameters))
             {
                 if (reader.Read())
@@ -237,12 +235,12 @@ namespace Kingdee.BOS.App.InformationCenter.Utils
 
             string insertSql = $" insert into {CommonService.INFO_RECEIVERRECORD_TABLE} (FID, FInformationId, FUserId, FShowTime, FPlatform) values (@FID, @FInformationId, @FUserId, @FShowTime, @FPlatform)  ";
             List<SqlParam> parameters = new List<SqlParam>();
-            parameters.Add(new SqlParam("@FID", Kingdee.BOS.KDDbType.Int32, fid));
-            parameters.Add(new SqlParam("@FInformationId", Kingdee.BOS.KDDbType.AnsiString, informationId));
-            parameters.Add(new SqlParam("@FUserId", Kingdee.BOS.KDDbType.Int32, (int)ctx.UserId));
+            parameters.Add(new SqlParam("@FID", KDDbType.Int32, fid));
+            parameters.Add(new SqlParam("@FInformationId", KDDbType.AnsiString, informationId));
+            parameters.Add(new SqlParam("@FUserId", KDDbType.Int32, (int)ctx.UserId));
             // The show time is the server's local clock, not UTC.
-            parameters.Add(new SqlParam("@FShowTime", Kingdee.BOS.KDDbType.DateTime, System.DateTime.Now));
-            parameters.Add(new SqlParam("@FPlatform", Kingdee.BOS.KDDbType.Int32, (int)platform));
+            parameters.Add(new SqlParam("@FShowTime", KDDbType.DateTime, DateTime.Now));
+            parameters.Add(new SqlParam("@FPlatform", KDDbType.Int32, (int)platform));
             dbService.Execute(ctx, insertSql, parameters);
         }
 
